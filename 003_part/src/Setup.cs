@@ -106,6 +106,7 @@ public class Setup
             parent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
             desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             menu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SelveLix");
+            uninstall = string.Equals(Path.GetFileName(Assembly.GetExecutingAssembly().Location), "Kaldir.exe", StringComparison.OrdinalIgnoreCase);
         }
 
         appDir = Path.Combine(parent, testing ? "SelveLix-test-install" : "SelveLix");
