@@ -93,7 +93,7 @@ public class AppEntry {
         UpdateVolume();
         Find<Image>("BrandLogo").Source = ImageSource(station.LogoPath); Find<Image>("PlayerLogo").Source = ImageSource(station.LogoPath);
         volume.ValueChanged += delegate { prefs.Volume = volume.Value; media.Volume = volume.Value; UpdateVolume(); };
-        foreach (string item in new[] { "Ana Sayfa", "Program Akışı", "Haberler", "Favoriler", "İletişim", "Ayarlar" }) { string n = item; Find<StackPanel>("Nav").Children.Add(B(n, () => Show(n))); }
+        foreach (string item in new[] { "Ana Sayfa", "Program Akışı", "Programcılar", "Haberler", "Favoriler", "İletişim", "Ayarlar" }) { string n = item; Find<StackPanel>("Nav").Children.Add(B(n, () => Show(n))); }
         play.Click += delegate { Toggle(); };
         // Clearing connecting here stops the 25 s watchdog in the clock tick.
         media.MediaOpened += delegate { connecting = false; status.Text = prefs.Volume <= 0 ? "Yayın hazır • Ses kapalı" : "● Canlı yayın • Ses hazır"; if (audioTest) { File.WriteAllText(Path.Combine(root, "playback-test.txt"), "PASS: Bundled LibVLC opened official AAC stream"); w.Close(); } };
@@ -119,7 +119,7 @@ public class AppEntry {
     void RenderPreview() {
         // Renders every page at 1200 and 760 px wide, one on each side of the 900 px breakpoint
         // used by SizeChanged. Files are named preview-<page>-<width>.png.
-        foreach (string item in new[] { "Ana Sayfa", "Program Akışı", "Haberler", "Favoriler", "İletişim", "Ayarlar" }) { Show(item); foreach (int h in new[] { 1200, 760 }) { Grid g = (Grid)w.Content; Find<ColumnDefinition>("NavColumn").Width = new GridLength(h < 900 ? 180 : 230); g.Measure(new Size(h, 720)); g.Arrange(new Rect(0, 0, h, 720)); g.UpdateLayout(); RenderTargetBitmap b = new RenderTargetBitmap(h, 720, 96, 96, PixelFormats.Pbgra32); b.Render(g); PngBitmapEncoder e = new PngBitmapEncoder(); e.Frames.Add(BitmapFrame.Create(b)); using (FileStream fs = File.Create(Path.Combine(root, "preview-" + item + "-" + h + ".png"))) e.Save(fs); } }
+        foreach (string item in new[] { "Ana Sayfa", "Program Akışı", "Programcılar", "Haberler", "Favoriler", "İletişim", "Ayarlar" }) { Show(item); foreach (int h in new[] { 1200, 760 }) { Grid g = (Grid)w.Content; Find<ColumnDefinition>("NavColumn").Width = new GridLength(h < 900 ? 180 : 230); g.Measure(new Size(h, 720)); g.Arrange(new Rect(0, 0, h, 720)); g.UpdateLayout(); RenderTargetBitmap b = new RenderTargetBitmap(h, 720, 96, 96, PixelFormats.Pbgra32); b.Render(g); PngBitmapEncoder e = new PngBitmapEncoder(); e.Frames.Add(BitmapFrame.Create(b)); using (FileStream fs = File.Create(Path.Combine(root, "preview-" + item + "-" + h + ".png"))) e.Save(fs); } }
     }
     /// <summary>
     /// The percentage truncates, e.g. 0.555 shows as %55.
