@@ -37,7 +37,7 @@ public static class Cleanup
                         Directory.Delete(appFolder);
                     break;
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
                     Thread.Sleep(250);
                 }
