@@ -45,6 +45,7 @@ public sealed class RadioPlayer : IDisposable {
     /// set call returns 0.
     /// </summary>
     void ApplyVolume() { if(player != IntPtr.Zero && libvlc_audio_get_volume(player) >= 0) { if(volumePending) { libvlc_audio_set_mute(player, 0); if(libvlc_audio_set_volume(player, (int)Math.Round(volume * 100d)) == 0) volumePending = false; } } }
+    static IntPtr Utf8(string s) { byte[] b = System.Text.Encoding.UTF8.GetBytes(s + "\0"); IntPtr p = Marshal.AllocHGlobal(b.Length); Marshal.Copy(b, 0, p, b.Length); return p; }
     void Ensure() {
         if (player != IntPtr.Zero) return;
         // The DLL directory must be set before the first libvlc call, because P/Invoke loads
@@ -53,9 +54,9 @@ public sealed class RadioPlayer : IDisposable {
         Environment.SetEnvironmentVariable("VLC_PLUGIN_PATH", Path.Combine(root, "plugins"));
         var args = new System.Collections.Generic.List<string>{"--no-video", "--no-media-library", "--network-caching=1200"};
         if (!string.IsNullOrEmpty(DiagnosticLogPath)) { args.Add("--verbose=2"); args.Add("--file-logging"); args.Add("--logfile=" + DiagnosticLogPath); } else args.Add("--quiet");
-        // The native strings are freed in the finally block, so they are released even when
-        // libvlc_new throws.
-        IntPtr[] o = Array.ConvertAll(args.ToArray(), Marshal.StringToHGlobalAnsi); try { instance = libvlc_new(o.Length, o); } finally { foreach(IntPtr p in o) Marshal.FreeHGlobal(p); }
+        // libVLC reads its options as UTF-8, so a log path with any letters survives. The native
+        // strings are freed in the finally block, so they are released even when libvlc_new throws.
+        IntPtr[] o = Array.ConvertAll(args.ToArray(), Utf8); try { instance = libvlc_new(o.Length, o); } finally { foreach(IntPtr p in o) Marshal.FreeHGlobal(p); }
         if (instance == IntPtr.Zero) throw new Exception("Ses motoru başlatılamadı.");
         player = libvlc_media_player_new(instance);
         if (player == IntPtr.Zero) throw new Exception("Ses oynatıcısı oluşturulamadı.");
@@ -88,9 +89,10 @@ public sealed class RadioPlayer : IDisposable {
     /// </summary>
     public void Dispose() { Close(); if (player != IntPtr.Zero) { libvlc_media_player_release(player); player = IntPtr.Zero; } if (instance != IntPtr.Zero) { libvlc_release(instance); instance = IntPtr.Zero; } }
     /// <summary>
-    /// With no player or no media this returns an all-zero struct.
+    /// With no player or no media this returns an all-zero struct. get_media hands back a retained
+    /// media, so it is released after the read.
     /// </summary>
-    MediaStats Stats() { MediaStats s = new MediaStats(); if (player != IntPtr.Zero) { IntPtr m = libvlc_media_player_get_media(player); if (m != IntPtr.Zero) libvlc_media_get_stats(m, out s); } return s; }
+    MediaStats Stats() { MediaStats s = new MediaStats(); if (player != IntPtr.Zero) { IntPtr m = libvlc_media_player_get_media(player); if (m != IntPtr.Zero) { libvlc_media_get_stats(m, out s); libvlc_media_release(m); } } return s; }
     public bool AudioReady { get { return opened; } }
     public int DecodedAudio { get { return Stats().DecodedAudio; } }
     public int PlayedBuffers { get { return Stats().PlayedBuffers; } }
