@@ -27,7 +27,8 @@ public class AppEntry {
 
     private class TimeoutClient : WebClient {
         /// <summary>
-        /// Each metadata request gets an 8000 ms timeout.
+        /// Each metadata request gets an 8000 ms timeout. Async downloads ignore it, so FetchMetadata
+        /// cancels them after the same time.
         /// </summary>
         protected override System.Net.WebRequest GetWebRequest(Uri uri) { System.Net.WebRequest r = (System.Net.WebRequest)base.GetWebRequest(uri); r.Timeout = 8000; return r; }
     }
@@ -172,10 +173,12 @@ public class AppEntry {
         lastMetadata = DateTime.Now;
         TimeoutClient client = new TimeoutClient();
         client.Encoding = Encoding.UTF8;
+        // A stalled download is cancelled, which completes it and clears metadataBusy.
+        DispatcherTimer limit = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(8000) }; limit.Tick += delegate { limit.Stop(); client.CancelAsync(); };
         client.DownloadStringCompleted += delegate(object o, DownloadStringCompletedEventArgs e) {
             // WebClient raises this on the UI thread it was started from, so UI fields can be
             // touched directly.
-            metadataBusy = false;
+            limit.Stop(); metadataBusy = false;
             try {
                 if (e.Error == null && !e.Cancelled) {
                     var d = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.Result);
@@ -190,7 +193,7 @@ public class AppEntry {
             } catch { hasSong = false; song = "SelveLix • Canlı yayın"; if (songView != null) songView.Text = song; }
             finally { client.Dispose(); }
         };
-        client.DownloadStringAsync(new Uri(station.MetadataUrl));
+        client.DownloadStringAsync(new Uri(station.MetadataUrl)); limit.Start();
     }
 
     TextBlock T(string s, double size = 14) { return new TextBlock { Text = s, FontSize = size, Margin = new Thickness(0,0,0,12), TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(82,106,120)) }; }
