@@ -22,7 +22,7 @@ public class AppEntry {
     static string root = AppDomain.CurrentDomain.BaseDirectory, userDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelveLix");
     static JavaScriptSerializer json = new JavaScriptSerializer();
     Station station; Preferences prefs = new Preferences(); Window w; StackPanel content; TextBlock status; Button play; Slider volume;
-    RadioPlayer media = new RadioPlayer(); bool playing, connecting; string page = "Ana Sayfa"; int selectedDay = (int)AppEntry.TurkeyNow().DayOfWeek; DateTime started; TextBlock songView; string song = "SelveLix • Canlı yayın";
+    RadioPlayer media = new RadioPlayer(); bool playing, connecting; string page = "Ana Sayfa"; int selectedDay = (int)TurkeyNow().DayOfWeek; DateTime started; TextBlock songView; string song = "SelveLix • Canlı yayın";
     bool metadataBusy, audioTest, hasSong; DateTime lastMetadata = DateTime.MinValue; string shownProgram = "";
 
     private class TimeoutClient : WebClient {
@@ -30,7 +30,7 @@ public class AppEntry {
         /// Each metadata request gets an 8000 ms timeout. Async downloads ignore it, so FetchMetadata
         /// cancels them after the same time.
         /// </summary>
-        protected override System.Net.WebRequest GetWebRequest(Uri uri) { System.Net.WebRequest r = (System.Net.WebRequest)base.GetWebRequest(uri); r.Timeout = 8000; return r; }
+        protected override WebRequest GetWebRequest(Uri uri) { WebRequest r = base.GetWebRequest(uri); r.Timeout = 8000; return r; }
     }
 
     double lastVolume = 0.7;
@@ -108,7 +108,7 @@ public class AppEntry {
         DispatcherTimer clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // Runs once a second. It refreshes the title, polls metadata every 30 s, gives up on a
         // connection after 25 s, and rebuilds the home page when the current program changes.
-        clock.Tick += delegate { Find<TextBlock>("PlayerTitle").Text = playing && hasSong ? song : station.Name + " • " + At(AppEntry.TurkeyNow().TimeOfDay).Title; if (!preview && !audioTest && (DateTime.Now - lastMetadata).TotalSeconds > 30) FetchMetadata(); if (connecting && (DateTime.Now - started).TotalSeconds > 25) { Stop(); status.Text = "Yayın veya ses çıkışı açılamadı • Ayarlar’dan ses çıkışını değiştirin"; if (audioTest) { File.WriteAllText(Path.Combine(root, "playback-test.txt"), "FAIL: timeout"); w.Close(); } } if (page == "Ana Sayfa" && At(AppEntry.TurkeyNow().TimeOfDay).Id != shownProgram) Show(page); };
+        clock.Tick += delegate { Find<TextBlock>("PlayerTitle").Text = playing && hasSong ? song : station.Name + " • " + At(TurkeyNow().TimeOfDay).Title; if (!preview && !audioTest && (DateTime.Now - lastMetadata).TotalSeconds > 30) FetchMetadata(); if (connecting && (DateTime.Now - started).TotalSeconds > 25) { Stop(); status.Text = "Yayın veya ses çıkışı açılamadı • Ayarlar’dan ses çıkışını değiştirin"; if (audioTest) { File.WriteAllText(Path.Combine(root, "playback-test.txt"), "FAIL: timeout"); w.Close(); } } if (page == "Ana Sayfa" && At(TurkeyNow().TimeOfDay).Id != shownProgram) Show(page); };
         clock.Start();
         Show(page);
         // Preview never calls app.Run, so the process exits after writing the PNGs.
@@ -120,7 +120,7 @@ public class AppEntry {
     void RenderPreview() {
         // Renders every page at 1200 and 760 px wide, one on each side of the 900 px breakpoint
         // used by SizeChanged. Files are named preview-<page>-<width>.png.
-        foreach (string item in new[] { "Ana Sayfa", "Program Akışı", "Programcılar", "Haberler", "Favoriler", "İletişim", "Ayarlar" }) { Show(item); foreach (int h in new[] { 1200, 760 }) { Grid g = (Grid)w.Content; Find<ColumnDefinition>("NavColumn").Width = new GridLength(h < 900 ? 180 : 230); g.Measure(new Size(h, 720)); g.Arrange(new Rect(0, 0, h, 720)); g.UpdateLayout(); RenderTargetBitmap b = new RenderTargetBitmap(h, 720, 96, 96, PixelFormats.Pbgra32); b.Render(g); PngBitmapEncoder e = new PngBitmapEncoder(); e.Frames.Add(BitmapFrame.Create(b)); using (FileStream fs = File.Create(Path.Combine(root, "preview-" + item + "-" + h + ".png"))) e.Save(fs); } }
+        foreach (string item in new[] { "Ana Sayfa", "Program Akışı", "Programcılar", "Haberler", "Favoriler", "İletişim", "Ayarlar" }) { Show(item); foreach (int width in new[] { 1200, 760 }) { Grid g = (Grid)w.Content; Find<ColumnDefinition>("NavColumn").Width = new GridLength(width < 900 ? 180 : 230); g.Measure(new Size(width, 720)); g.Arrange(new Rect(0, 0, width, 720)); g.UpdateLayout(); RenderTargetBitmap b = new RenderTargetBitmap(width, 720, 96, 96, PixelFormats.Pbgra32); b.Render(g); PngBitmapEncoder e = new PngBitmapEncoder(); e.Frames.Add(BitmapFrame.Create(b)); using (FileStream fs = File.Create(Path.Combine(root, "preview-" + item + "-" + width + ".png"))) e.Save(fs); } }
     }
     /// <summary>
     /// The percentage truncates, e.g. 0.555 shows as %55.
@@ -151,7 +151,7 @@ public class AppEntry {
     /// throws if this Windows zone id is absent.
     /// </summary>
     static DateTime TurkeyNow() { return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Turkey Standard Time")); }
-    ProgramInfo At(TimeSpan t) { return AtDay(t, (int)AppEntry.TurkeyNow().DayOfWeek); }
+    ProgramInfo At(TimeSpan t) { return AtDay(t, (int)TurkeyNow().DayOfWeek); }
     /// <summary>
     /// day uses DayOfWeek numbering (0 = Sunday). Programs with null Days match every day.
     /// </summary>
@@ -214,7 +214,7 @@ public class AppEntry {
         WrapPanel actions = (WrapPanel)hero.FindName("HeroActions"); actions.Children.Add(B("İstek gönder ↗", () => Open(station.Whatsapp)));
         content.Children.Add(hero);
         // Remembering the shown id lets the clock tick rebuild the page when the slot changes.
-        ProgramInfo now = At(AppEntry.TurkeyNow().TimeOfDay); shownProgram = now.Id;
+        ProgramInfo now = At(TurkeyNow().TimeOfDay); shownProgram = now.Id;
         var p = Card("Şu an yayında", now.Id == "live" ? "SelveLix 99.7" : now.Title + "  •  " + now.Start);
         songView = T(song, 20); songView.Foreground = new SolidColorBrush(Color.FromRgb(24,56,72)); p.Children.Add(songView);
         WrapPanel q = new WrapPanel();
@@ -313,16 +313,16 @@ public class AppEntry {
         DispatcherFrame frame = new DispatcherFrame(); int seconds = 0;
         DispatcherTimer tick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // Logs a summary each second and ends the nested loop after 12 ticks, about 12 seconds.
-        tick.Tick += delegate { File.AppendAllText(Path.Combine(AppEntry.root, "radio-diagnostic.txt"), p.DiagnosticSummary() + "\n"); if (++seconds >= 12) { tick.Stop(); p.Dispose(); frame.Continue = false; } };
+        tick.Tick += delegate { File.AppendAllText(Path.Combine(root, "radio-diagnostic.txt"), p.DiagnosticSummary() + "\n"); if (++seconds >= 12) { tick.Stop(); p.Dispose(); frame.Continue = false; } };
         p.Open(new Uri(station.StreamUrl)); p.Play(); tick.Start(); Dispatcher.PushFrame(frame);
     }
     void MediaTest() {
         File.WriteAllText(Path.Combine(root, "playback-test.txt"), "STARTED");
         // The whole media test fails if it does not finish within 45 s.
         RadioPlayer player = new RadioPlayer(); player.Volume = 0; int phase = 0; DispatcherFrame frame = new DispatcherFrame(); DispatcherTimer timeout = new DispatcherTimer { Interval = TimeSpan.FromSeconds(45) };
-        Action<string> finish = delegate(string result) { File.WriteAllText(Path.Combine(AppEntry.root, "playback-test.txt"), result); player.Dispose(); timeout.Stop(); frame.Continue = false; };
+        Action<string> finish = delegate(string result) { File.WriteAllText(Path.Combine(root, "playback-test.txt"), result); player.Dispose(); timeout.Stop(); frame.Continue = false; };
         player.MediaOpened += delegate {
-            File.WriteAllText(Path.Combine(AppEntry.root, "playback-test.txt"), "OPEN " + phase);
+            File.WriteAllText(Path.Combine(root, "playback-test.txt"), "OPEN " + phase);
             // First open: set 0.2 and expect the native level to read 20, then close and reopen to
             // test stop and resume. The second open passes the test.
             if (phase++ == 0) {
