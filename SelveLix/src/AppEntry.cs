@@ -30,7 +30,8 @@ public class AppEntry {
         /// Each metadata request gets an 8000 ms timeout. Async downloads ignore it, so FetchMetadata
         /// cancels them after the same time.
         /// </summary>
-        protected override WebRequest GetWebRequest(Uri uri) { WebRequest r = base.GetWebRequest(uri); r.Timeout = 8000; return r; }
+        public const int TimeoutMilliseconds = 8000;
+        protected override WebRequest GetWebRequest(Uri uri) { WebRequest r = base.GetWebRequest(uri); r.Timeout = TimeoutMilliseconds; return r; }
     }
 
     double lastVolume = 0.7;
@@ -174,7 +175,7 @@ public class AppEntry {
         TimeoutClient client = new TimeoutClient();
         client.Encoding = Encoding.UTF8;
         // A stalled download is cancelled, which completes it and clears metadataBusy.
-        DispatcherTimer limit = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(8000) }; limit.Tick += delegate { limit.Stop(); client.CancelAsync(); };
+        DispatcherTimer limit = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(TimeoutClient.TimeoutMilliseconds) }; limit.Tick += delegate { limit.Stop(); client.CancelAsync(); };
         client.DownloadStringCompleted += delegate(object o, DownloadStringCompletedEventArgs e) {
             // WebClient raises this on the UI thread it was started from, so UI fields can be
             // touched directly.
